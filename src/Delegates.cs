@@ -13,4 +13,10 @@ namespace EasyStorage
     /// </summary>
     /// <param name="writer">StreamWriter to write data to.</param>
     public delegate void SaveAction(StreamWriter writer);
+
+    /// <summary>
+    /// Delegate for the work done on an open file by a save device.
+    /// </summary>
+    /// <param name="stream">Stream of the file being loaded or saved.</param>
+    public delegate void FileAction(Stream stream);
 }

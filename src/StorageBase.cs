@@ -6,7 +6,6 @@ namespace EasyStorage
     using System.Linq;
     using System.Runtime.CompilerServices;
     using HGFramework.PureHelpers;
-    using Microsoft.Xna.Framework.Storage;
 
     /// <summary>
     /// Receives human-readable warnings about failed loads and saves; may be left null, in which
