@@ -65,8 +65,10 @@ namespace EasyStorage.Example
             {
                 options.m_iVolume = int.Parse( args[ 1 ] );
                 options.m_szPlayerName = args[ 2 ];
-                options.SynchronousSave( device, bAssertOnFail: true );
-                Console.WriteLine( "saved volume " + options.m_iVolume + ", player " + options.m_szPlayerName );
+                if ( options.SynchronousSave( device, bAssertOnFail: true ) )
+                {
+                    Console.WriteLine( "saved volume " + options.m_iVolume + ", player " + options.m_szPlayerName );
+                }
             }
         }
     }

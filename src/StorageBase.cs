@@ -341,9 +341,9 @@ namespace EasyStorage
                     //AsynchLoad is another thread so give it a sec 
                     ThreadWrapped.Sleep( p_iPollTimeInMilliseconds );
                 } while ( !bSuccess );
-                // True means the operation finished, not that the data was valid; a load that fell
-                // back to defaults also ends here.
-                return true;
+                // For a load, true means the operation finished, not that the data was valid; a load
+                // that fell back to defaults also ends here. A save returns true only when it wrote.
+                return bLoadData || m_bSynchronousLoadData;
             }
         }
 
@@ -441,6 +441,9 @@ namespace EasyStorage
             }
             else
             {
+                AssertMsg( "Failed to save" +
+                           DescribeFile() +
+                           "." );
                 m_bSynchronousLoadData = false;
             }
 

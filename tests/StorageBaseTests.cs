@@ -147,10 +147,11 @@ namespace EasyStorage.Tests
 
             Assert.True( new Options( 1, m_warnings ).SynchronousLoad( device, bAssertOnFail: true ) );
 
-            // A root that is a file makes the save fail too; the wait must still end.
+            // A root that is a file makes the save fail too; the wait must still end, with false and a warning.
             string szBlocked = Path.Combine( m_szRoot, "blocked" );
             File.WriteAllText( szBlocked, "" );
-            Assert.True( new Options( 1, m_warnings ).SynchronousSave( new FolderSaveDevice( szBlocked ), bAssertOnFail: true ) );
+            Assert.False( new Options( 1, m_warnings ).SynchronousSave( new FolderSaveDevice( szBlocked ), bAssertOnFail: true ) );
+            Assert.Contains( CONTAINER + "', file '" + FILE, Assert.Single( m_warnings ) );
 
             Assert.Equal( 2, log.m_messages.Count );
             Assert.StartsWith( "Load", log.m_messages[ 0 ] );
