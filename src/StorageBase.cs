@@ -115,12 +115,12 @@ namespace EasyStorage
         {
             const int PAUSE_BETWEEN_CHECKING_FOR_DATA_MS   = 60;
             const int TIMEOUT_FOR_STORAGE_DEVICE_READY     = 2000000000;  //   2,000,000,000
-            const int TIMEOUT_FOR_LOAD_COMPLETION          = 2000000000;  //   2,000,000,000
+            const int TIMEOUT_FOR_SAVE_COMPLETION          = 2000000000;  //   2,000,000,000
 
             return SynchronousLoadSaveData( p_storageDevice,
                                             PAUSE_BETWEEN_CHECKING_FOR_DATA_MS,
                                             TIMEOUT_FOR_STORAGE_DEVICE_READY,
-                                            TIMEOUT_FOR_LOAD_COMPLETION,
+                                            TIMEOUT_FOR_SAVE_COMPLETION,
                                             bAssertOnFail,
                                             bLoadData:false );
         }
@@ -129,10 +129,10 @@ namespace EasyStorage
         /// Marks the state as loading before starting, so the polling loop cannot see a stale ready
         /// state from an earlier operation.
         /// </summary>
-        void AsynchFileLoad( IAsyncSaveDevice o )
+        void AsynchFileLoad( IAsyncSaveDevice p_storageDevice )
         {
             m_eStorageState = OperationState.ESTORAGE_LOADING;
-            m_storageDevice = o;
+            m_storageDevice = p_storageDevice;
             ConfirmPrivateMember();
 
             m_bSynchronousLoadData = false;
@@ -286,8 +286,8 @@ namespace EasyStorage
         /// </summary>
         bool SynchronousLoadSaveData( IAsyncSaveDevice p_storageDevice,
                                       int              p_iPollTimeInMilliseconds,
-                                      int              p_iDeviceReadyTimeoutInNanoSec,    // timeout in milliseconds - when storage device has not freed up for us to load data in by then give up
-                                      int              p_iLoadCompletedTimeoutInNanoSec,  // timeout in milliseconds
+                                      int              p_iDeviceReadyTimeoutInMilliseconds,    // timeout in milliseconds - when storage device has not freed up for us to load data in by then give up
+                                      int              p_iLoadSaveCompletedTimeoutInMilliseconds,  // timeout in milliseconds
                                       bool bAssertOnFail,
                                       bool bLoadData )
         {
@@ -298,10 +298,10 @@ namespace EasyStorage
                 // wait lasts at least one poll interval past the limit.
                 while ( !p_storageDevice.IsReady )
                 {
-                    if ( oTimer.GetElapsedMS() > p_iDeviceReadyTimeoutInNanoSec )
+                    if ( oTimer.GetElapsedMS() > p_iDeviceReadyTimeoutInMilliseconds )
                     {
                         String szTraceMessage = "Failed to load data after " +
-                                                p_iDeviceReadyTimeoutInNanoSec +
+                                                p_iDeviceReadyTimeoutInMilliseconds +
                                                 " milliseconds";
                         Debug.Assert( false, szTraceMessage );
 
@@ -328,10 +328,10 @@ namespace EasyStorage
                     // Success is read before the timeout check, yet a completed operation found
                     // after the limit still returns false.
                     bSuccess = bLoadData ? IsLoadData() : IsSaveData();
-                    if ( oTimer.GetElapsedMS() > p_iLoadCompletedTimeoutInNanoSec )
+                    if ( oTimer.GetElapsedMS() > p_iLoadSaveCompletedTimeoutInMilliseconds )
                     {
                         String szTraceMessage = "Failed to load/save data after " +
-                                                p_iLoadCompletedTimeoutInNanoSec +
+                                                p_iLoadSaveCompletedTimeoutInMilliseconds +
                                                 " milliseconds";
                         Debug.Assert( false, szTraceMessage );
 
@@ -347,10 +347,10 @@ namespace EasyStorage
             }
         }
 
-        void Write( IAsyncSaveDevice o )
+        void Write( IAsyncSaveDevice p_storageDevice )
         {
             m_eStorageState = OperationState.ESTORAGE_SAVING;
-            m_storageDevice = o;
+            m_storageDevice = p_storageDevice;
             ConfirmPrivateMember();
 
             m_bSynchronousLoadData = false;
