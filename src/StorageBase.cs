@@ -16,10 +16,10 @@ namespace EasyStorage
     /// <summary>
     /// all classes that read and write file are derived from this class
     /// </summary>
-    /// <remembers>
+    /// <remarks>
     /// **IMPORTANT GOTCHA: you cannot change the private int PRIVATE_RUNTIME_FILE_OPTIONS_VERSION declared at the top of this class
     /// because that number must always stay the same since it describes the version of the file on disk - don't answer this by switching to protected since the version then needs to be assigned to the file, doing that is the same as explixitly changing the version which is not allowed
-    /// </remembers >
+    /// </remarks>
     public abstract class StorageBase
     {
         #region Constructor
@@ -40,10 +40,10 @@ namespace EasyStorage
         /// new an instance and assign it the current options version of the options data
         /// the data must load during app load and save when you close your app
         /// </summary>
-        /// <remembers>
+        /// <remarks>
         /// **IMPORTANT:  you cannot change the PARAMETER p_iCurrentOptionsVersion int declared at the top of the parameter list
         /// because that number must always stay the same since it describes the version of the file on disk
-        /// </remembers>
+        /// </remarks>
         protected StorageBase( int p_iCurrentOptionsVersion,
                                string p_szContainerName,
                                string p_szFileName,
@@ -69,7 +69,7 @@ namespace EasyStorage
 
         #endregion Constructor
 
-        #region MyRegions
+        #region Properties
 
         protected int CurrentOptionsVersion
         {
@@ -79,7 +79,7 @@ namespace EasyStorage
             }
         }
 
-        #endregion MyRegions
+        #endregion Properties
 
         #region Methods
 
