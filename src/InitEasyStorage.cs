@@ -1,6 +1,5 @@
 namespace EasyStorage
 {
-    using System.Runtime.CompilerServices;
     using HGFramework.PureHelpers;
 
     /// <summary>

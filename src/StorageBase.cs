@@ -3,8 +3,6 @@ namespace EasyStorage
     using System;
     using System.Diagnostics;
     using System.IO;
-    using System.Linq;
-    using System.Runtime.CompilerServices;
     using HGFramework.PureHelpers;
 
     /// <summary>
@@ -204,7 +202,7 @@ namespace EasyStorage
                 }
                 // Disposing here sets r to null, so the finally block skips a second dispose on
                 // the success path.
-                EasyStorage.StorageBase.SafeDispose( ref r );
+                SafeDispose( ref r );
             }
             catch ( Exception )
             {
@@ -217,7 +215,7 @@ namespace EasyStorage
             {
                 if ( r != null )
                 {
-                    EasyStorage.StorageBase.SafeDispose( ref r );
+                    SafeDispose( ref r );
                 }
             }
         }
@@ -376,7 +374,7 @@ namespace EasyStorage
                 w.Write( m_iPRIVATE_RUNTIME_FILE_OPTIONS_VERSION );
                 SaveActualData( w );
                 // Disposing sets w to null, so the finally block skips it after success.
-                EasyStorage.StorageBase.SafeDispose( ref w );
+                SafeDispose( ref w );
                 m_bSynchronousLoadData = true;
             }
             catch ( Exception )
@@ -390,7 +388,7 @@ namespace EasyStorage
             {
                 if ( w != null )
                 {
-                    EasyStorage.StorageBase.SafeDispose( ref w );
+                    SafeDispose( ref w );
                 }
             }
         }
