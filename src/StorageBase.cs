@@ -264,9 +264,7 @@ namespace EasyStorage
                 }
             }
 
-            if (
-                 ( !m_bSynchronousLoadData )
-               )
+            if ( !m_bSynchronousLoadData )
             {
                 // Defaults are applied only after a failed or missing load, so good data read by
                 // LoadActualData is never overwritten.
